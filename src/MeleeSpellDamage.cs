@@ -1,6 +1,7 @@
 using System;
 using Tableflip;
 using UnityEngine;
+using Attribute = Tableflip.Attribute;
 
 namespace GarreRel.FateMeleeSpells;
 

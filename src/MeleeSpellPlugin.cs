@@ -191,7 +191,7 @@ namespace GarreRel.FateMeleeSpells
             {
                 // Removes every patch made under this plugin's Guid, not only the ones this driver
                 // relied on.
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(Guid);
             }
         }
     }

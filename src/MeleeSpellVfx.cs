@@ -129,7 +129,7 @@ namespace GarreRel.FateMeleeSpells
 
         internal static void Poof(Vector3 position, string label)
         {
-            Spawn(PoofNames, position, label, lifetime: 1.2f);
+            Spawn(PoofNames, position, label, ShadowstepPoof, lifetime: 1.2f);
         }
 
         private static void Tint(GameObject effect, Color colour)

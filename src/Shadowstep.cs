@@ -246,8 +246,8 @@ namespace GarreRel.FateMeleeSpells
         private IEnumerator Tick()
         {
             running = true;
-            // Runs until the later of the two deadlines passes or the caster is gone.
-            while (caster != null && Time.time < Mathf.Max(damageEndsAt, defenceEndsAt))
+            // Runs until both effects are cleared or the caster is gone.
+            while (caster != null && (damageEndsAt > 0f || defenceEndsAt > 0f))
             {
                 // Zero marks a timer already cleared, so its effect is not removed twice.
                 if (damageEndsAt > 0f && Time.time >= damageEndsAt)
