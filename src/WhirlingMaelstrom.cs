@@ -111,8 +111,9 @@ namespace GarreRel.FateMeleeSpells
         /// </summary>
         internal static int TickDamage(Character caster)
         {
-            return Mathf.RoundToInt(2f + 0.3f * Stat(caster, WeaponSkill(caster))
-                + 0.15f * Stat(caster, Attribute.Strength) + 0.1f * Stat(caster, Attribute.Dexterity));
+            return Mathf.RoundToInt(2f + 0.3f * ReturningThrow.Stat(caster, WeaponSkill(caster))
+                + 0.15f * ReturningThrow.Stat(caster, Attribute.Strength)
+                + 0.1f * ReturningThrow.Stat(caster, Attribute.Dexterity));
         }
 
         /// <summary>
@@ -151,20 +152,6 @@ namespace GarreRel.FateMeleeSpells
             }
 
             return hits;
-        }
-
-        private static int Stat(Character caster, Attribute attribute)
-        {
-            try
-            {
-                return caster.attributes != null
-                    ? caster.attributes.GetAttribute(attribute, true, true)
-                    : 0;
-            }
-            catch
-            {
-                return 0;
-            }
         }
     }
 

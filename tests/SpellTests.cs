@@ -233,6 +233,17 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
+        public void Returning_Throw_flies_faster_with_the_skill_of_the_weapon_thrown()
+        {
+            World.Equip(WeaponHand.Right, ItemType.Dagger, "Throwing Dagger");
+            Player.attributes.Set(Tableflip.Attribute.SkillDagger, 50);
+
+            string output = World.CastAndRun("MeleeSpell_ReturningEdge", 0.6f);
+
+            Assert.Contains("Throwing Dagger launched at 26.0 m/s (Dex 20, weapon skill 50", output);
+        }
+
+        [Fact]
         public void Returning_Throw_allows_one_weapon_in_flight_and_bounces_off_walls()
         {
             World.Equip(WeaponHand.Right, ItemType.Hammer);

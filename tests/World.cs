@@ -149,6 +149,7 @@ namespace GarreRel.FateMeleeSpells.Tests
             Player.attributes.Set(Tableflip.Attribute.Strength, 20);
             Player.attributes.Set(Tableflip.Attribute.Dexterity, 20);
             Player.attributes.Set(Tableflip.Attribute.shield, 10);
+            Player.attributes.Set(Tableflip.Attribute.SkillDagger, 10);
             Player.attributes.Set(Tableflip.Attribute.Iniciative, 0);
             Scene.Input.LocalInputBehavior = InputBroker.InputBehavior.locomotion;
             Scene.Input.Move = Vector3.zero;

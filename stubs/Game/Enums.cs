@@ -6,8 +6,6 @@ namespace Tableflip
     {
         Strength,
         Dexterity,
-        Vitality,
-        Magic,
         Iniciative,
         melee,
         dualWield,
@@ -18,7 +16,6 @@ namespace Tableflip
         SkillDagger,
         SkillSpear,
         SkillPolearm,
-        SkillStaff,
         SkillGrimoire,
         strength = Strength,
         dexterity = Dexterity
@@ -67,8 +64,7 @@ namespace Tableflip
 
     public enum DamageType
     {
-        Physical,
-        Magic
+        Physical
     }
 
     public enum WeaponHand
@@ -88,7 +84,6 @@ namespace Tableflip
     public enum SpellSphere
     {
         Attack,
-        Defense,
-        Charm
+        Defense
     }
 }
