@@ -51,7 +51,7 @@ namespace GarreRel.FateMeleeSpells.Tests
             Transform upperArm = Player.leftWeaponHandle.transform.parent.parent.parent;
             Quaternion rest = upperArm.localRotation;
 
-            World.CastAndRun("MeleeSpell_AegisStance", 0.35f);
+            Assert.Contains("[sound] AegisBlockSfx", World.CastAndRun("MeleeSpell_AegisStance", 0.35f));
             Assert.True(Rooted());
             Assert.True(Quaternion.Angle(rest, upperArm.localRotation) > 1f);
             attacker.Attack(Player, 10);
