@@ -159,8 +159,6 @@ namespace BepInEx.Configuration
 
         internal abstract object Current { get; }
 
-        public string GetSerializedValue() => Serialize(BoxedValue);
-
         public void SetSerializedValue(string value)
         {
             Load(value);

@@ -42,10 +42,6 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             for (Transform t = parent; !ReferenceEquals(t, null); t = t.parentTransform)

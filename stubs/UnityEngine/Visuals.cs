@@ -3,13 +3,12 @@
 // reading and sprites. Nothing is drawn.
 using System;
 using System.Buffers.Binary;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
 
-    public enum HumanBodyBones { Hips, Spine, Chest, Neck, Head, LeftUpperArm, LeftLowerArm, LeftHand, RightUpperArm, RightLowerArm, RightHand }
+    public enum HumanBodyBones { Hips }
 
     public enum TextureFormat { RGBA32 }
 
@@ -72,20 +71,17 @@ namespace UnityEngine
         }
     }
 
+    // No animation system here: nothing plays.
     public class Animator : Behaviour
     {
-        private Dictionary<string, bool> flags = new Dictionary<string, bool>();
-
         public float speed { get; set; } = 1f;
 
-        public void SetBool(string name, bool value) => flags[name] = value;
-
-        public bool GetBool(string name) => flags.TryGetValue(name, out bool value) && value;
+        public void SetBool(string name, bool value)
+        {
+        }
 
         // Always null: there is no humanoid rig here.
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
-
-        internal override void Cloned() => flags = new Dictionary<string, bool>(flags);
     }
 
     public class SkinnedMeshRenderer : Component
