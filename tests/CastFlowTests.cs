@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Cleverous.Prodigy;
 using Cleverous.Prodigy.Input;
 using Tableflip;
 using UnityEngine;
@@ -142,6 +143,25 @@ namespace GarreRel.FateMeleeSpells.Tests
             Assert.False(World.Cast(spell));
 
             Assert.Contains("[pop] Melee Spells: " + text, World.Run(0.2f));
+        }
+
+        [Fact]
+        public void J4_Shadowstep_is_refused_with_no_ground_under_the_cursor()
+        {
+            Camera camera = World.Scene.Camera;
+            try
+            {
+                ProdigyCamera.GameCamera = null;
+                camera.enabled = false;
+
+                Assert.False(World.Cast("MeleeSpell_Shadowstep"));
+                Assert.Contains("[pop] Melee Spells: Shadowstep needs ground under the cursor", World.Run(0.1f));
+            }
+            finally
+            {
+                ProdigyCamera.GameCamera = camera;
+                camera.enabled = true;
+            }
         }
 
         [Fact]

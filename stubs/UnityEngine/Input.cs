@@ -6,12 +6,12 @@ namespace UnityEngine
     {
         private static Camera chosen;
 
-        // The camera set here if it is live, else the first live camera created.
+        // The camera set here if it is live and enabled, else the first such camera created.
         public static Camera main
         {
             get
             {
-                if (chosen != null && chosen.InPlay) return chosen;
+                if (chosen != null && chosen.InPlay && chosen.enabled) return chosen;
                 return (Camera)Live.Find(o => o is Camera camera && camera.InPlay && camera.enabled);
             }
             set => chosen = value;
