@@ -276,6 +276,28 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
+        public void Damage_rolls_in_the_weapons_window_with_the_bonus_on_top_and_criticals_from_Iniciative()
+        {
+            World.Equip(WeaponHand.Right, ItemType.Sword, "Sword", 10, 30);
+            Player.AddEffect(new EffectData { name = "Rage", buffType = EffectType.PercentageAttackDamage, value = 50, duration = -1 }, 0, Player, -1, false);
+            for (int i = 0; i < 200; i++)
+            {
+                Assert.InRange(MeleeSpellDamage.Roll(Player, 40f, out bool critical), 30, 90);
+                Assert.False(critical);
+            }
+
+            Player.attributes.Set(Tableflip.Attribute.Iniciative, 100);
+            int criticals = 0;
+            for (int i = 0; i < 400; i++)
+            {
+                int damage = MeleeSpellDamage.Roll(Player, 40f, out bool critical);
+                if (critical) criticals++;
+                Assert.InRange(damage, critical ? 60 : 30, critical ? 180 : 90);
+            }
+            Assert.InRange(criticals, 100, 200);
+        }
+
+        [Fact]
         public void J12_With_a_controller_the_spells_aim_along_the_stick()
         {
             World.Scene.Input.LocalInputBehavior = InputBroker.InputBehavior.KeyboardController;
