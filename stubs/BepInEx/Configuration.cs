@@ -13,7 +13,6 @@ namespace BepInEx.Configuration
         private readonly string path;
         private readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
         private readonly List<(string section, string key, string value)> unbound = new List<(string, string, string)>();
-        private (DateTime, long) seen;
 
         // Reads the file where it exists, so a user's edit counts; writes it where it does not, when saveOnInit.
         public ConfigFile(string configPath, bool saveOnInit)
@@ -71,7 +70,6 @@ namespace BepInEx.Configuration
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             File.WriteAllText(path, text.ToString());
-            seen = Stamp();
         }
 
         // Reads the file again into the bound entries; keys not bound are kept for saving.
@@ -104,19 +102,6 @@ namespace BepInEx.Configuration
                     else unbound.Add((section, key, value));
                 }
             }
-            seen = Stamp();
-        }
-
-        // Reloads when the file changed since it was last read or written, so values are read live.
-        internal void Refresh()
-        {
-            if (File.Exists(path) && Stamp() != seen) Reload();
-        }
-
-        private (DateTime, long) Stamp()
-        {
-            var info = new FileInfo(path);
-            return info.Exists ? (info.LastWriteTimeUtc, info.Length) : (default(DateTime), -1L);
         }
 
         private ConfigEntryBase Find(string section, string key)
@@ -192,14 +177,10 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile owner, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(owner, definition, typeof(T), defaultValue, description) => Store(defaultValue);
 
-        // Read live from the file; setting clamps the value and saves the file.
+        // Setting clamps the value and saves the file.
         public T Value
         {
-            get
-            {
-                Owner.Refresh();
-                return value;
-            }
+            get => value;
             set
             {
                 Store(value);

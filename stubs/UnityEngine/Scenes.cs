@@ -11,22 +11,17 @@ namespace UnityEngine.SceneManagement
         internal int handle;
 
         public bool IsValid() => handle != 0;
-
-        public string name => IsValid() ? SceneManager.CurrentName : null;
     }
 
     public static class SceneManager
     {
-        internal static string CurrentName = "Game";
-
         internal static Scene Current => new Scene { handle = 1 };
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
-        // The one scene takes the new name and keeps its objects; sceneLoaded is raised at once.
+        // The one scene keeps its objects; sceneLoaded is raised at once.
         public static void LoadScene(string sceneName)
         {
-            CurrentName = sceneName;
             sceneLoaded?.Invoke(Current, LoadSceneMode.Single);
         }
     }
