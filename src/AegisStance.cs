@@ -475,7 +475,7 @@ namespace GarreRel.FateMeleeSpells
         {
             try
             {
-                if (animator == null) animator = caster.GetComponentInChildren<Animator>();
+                animator = caster.GetComponentInChildren<Animator>();
 
                 if (raised)
                 {

@@ -147,5 +147,14 @@ namespace GarreRel.FateMeleeSpells
             running = false;
             player = null;
         }
+
+        /// <summary>
+        /// Deactivating the player stops the coroutine without ending it, so the next hold starts a
+        /// new one.
+        /// </summary>
+        private void OnDisable()
+        {
+            running = false;
+        }
     }
 }

@@ -223,9 +223,9 @@ namespace GarreRel.FateMeleeSpells
                 + " (castTime " + spell.castTime.ToString("0.00") + ")");
             if (def != null)
             {
-                // The cooldown lasts at least the cast time. For example, Cooldown 0.5 and
-                // CastTime 1.2 give 1.2 s.
-                ReadyAt[spell.spellName] = Time.time + Mathf.Max(def.Cooldown, def.CastTime);
+                // The spell is held for its cast time, and the completion stamps the full cooldown.
+                // For example, CastTime 1.2 holds it 1.2 s, so a completion at 1.2 s still runs.
+                ReadyAt[spell.spellName] = Time.time + def.CastTime;
             }
         }
 

@@ -343,12 +343,15 @@ namespace GarreRel.FateMeleeSpells
 
         internal void Begin(Transform root, float degrees, float seconds)
         {
+            // A spin restarted on the same model mid-turn keeps the first spin's base, so the end
+            // still restores the original rotation.
+            if (!running || visual != root)
+                baseRotation = root != null ? root.localRotation : Quaternion.identity;
             visual = root;
             this.degrees = degrees;
             // The floor of 0.05 s keeps the progress division below finite and positive.
             this.seconds = Mathf.Max(0.05f, seconds);
             startedAt = Time.time;
-            baseRotation = root != null ? root.localRotation : Quaternion.identity;
             applied = Quaternion.identity;
             hasApplied = false;
             running = true;

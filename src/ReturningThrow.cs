@@ -423,6 +423,15 @@ namespace GarreRel.FateMeleeSpells
             RemoveRoot();
         }
 
+        /// <summary>
+        /// Deactivating the player stops the coroutine without ending it, so the next throw starts a
+        /// new one.
+        /// </summary>
+        private void OnDisable()
+        {
+            running = false;
+        }
+
         private enum Phase { CastRoot, Walk, ReturnRoot, Done }
 
         private void AddRoot(float seconds)

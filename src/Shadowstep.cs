@@ -265,6 +265,15 @@ namespace GarreRel.FateMeleeSpells
             running = false;
         }
 
+        /// <summary>
+        /// Deactivating the caster stops the coroutine without ending it, so the next cast starts a
+        /// new one.
+        /// </summary>
+        private void OnDisable()
+        {
+            running = false;
+        }
+
         private void Remove(string name)
         {
             try { if (caster != null) caster.RemoveEffect(name); }

@@ -30,9 +30,8 @@ namespace GarreRel.FateMeleeSpells
         internal static readonly List<ScrollEntry> ScrollEntries = new List<ScrollEntry>();
 
         /// <summary>
-        /// Cooldown never exceeds CastTime: the cast gate stamps the cooldown when a cast is accepted,
-        /// and a completion must not arrive before it ends. For example, Cooldown 0.5 and CastTime
-        /// 0.6 let the cast complete 0.6 s after it was accepted.
+        /// An accepted cast holds its spell for CastTime; the completion then starts the Cooldown. For
+        /// example, Cooldown 0.5 and CastTime 0.6 let the cast complete 0.6 s after it was accepted.
         /// </summary>
         internal static readonly List<MeleeSpellDef> Spells = new List<MeleeSpellDef>
         {

@@ -193,6 +193,26 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
+        public void J5_A_cooldown_longer_than_the_cast_time_starts_after_the_spell_has_run()
+        {
+            World.Equip(WeaponHand.Right, ItemType.Sword);
+            World.Equip(WeaponHand.Left, ItemType.Dagger);
+            MeleeSpellDef def = SpellCatalog.Spells.Find(d => d.Id == "MeleeSpell_DualBladeSlash");
+            float cooldown = def.Cooldown;
+            def.Cooldown = 1.5f;
+            try
+            {
+                Assert.Contains("Casting Dual Blade Slash", World.CastAndRun("MeleeSpell_DualBladeSlash", 1f));
+                Assert.Equal(Player.maxMana - 10, Player.mana);
+                Assert.False(World.Cast("MeleeSpell_DualBladeSlash"));
+            }
+            finally
+            {
+                def.Cooldown = cooldown;
+            }
+        }
+
+        [Fact]
         public void J5_Equipment_lost_before_completion_ends_the_spell_with_no_effect_and_no_cost()
         {
             World.Equip(WeaponHand.Right, ItemType.Sword);

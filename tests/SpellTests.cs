@@ -179,6 +179,8 @@ namespace GarreRel.FateMeleeSpells.Tests
             Character south = World.Enemy("South", 0f, -3f, 1000);
             Character outside = World.Enemy("Outside", 6f, 0f);
             Player.activeSpell = World.Spell("MeleeSpell_WhirlingMaelstrom");
+            Transform model = Player.GetComponentInChildren<CharacterCustomizationDefaults>().transform;
+            Quaternion rest = model.localRotation;
 
             Player.castHeld = true;
             string held = World.Run(2.5f);
@@ -193,6 +195,8 @@ namespace GarreRel.FateMeleeSpells.Tests
             Assert.Contains("Spinning Maelstrom ends (the cast was let go)", released);
             Assert.Contains("[sound] WhirlingMaelstromSfx stopped", released);
             Assert.Null(Find("PS_Whirlwind_Loop(Clone)"));
+            // Each cut restarts the spin mid-turn; the model still ends as it began.
+            Assert.True(Quaternion.Angle(rest, model.localRotation) < 0.1f);
             int health = Health(east);
             World.Run(1f);
             Assert.Equal(health, Health(east));
