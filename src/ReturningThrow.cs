@@ -1,469 +1,439 @@
+using System;
 using System.Collections.Generic;
-using Cleverous.Prodigy;
+using System.Reflection;
 using Tableflip;
 using UnityEngine;
+using Attribute = Tableflip.Attribute;
 
-namespace GarreRel.FateMeleeSpells
+namespace GarreRel.FateMeleeSpells;
+
+internal static class ReturningThrow
 {
-    /// <summary>
-    /// Flying copy of the caster's weapon. It hides the real weapon while in flight and restores it
-    /// through Finish, or through OnDestroy if the object dies first.
-    /// </summary>
-    internal sealed class ReturningThrowProjectile : MonoBehaviour
+    internal const float HitRadius = 1.7f;
+    internal const float SeekRadius = 16f;
+    internal const float FlightSpeedBase = 16f;
+    internal const float FlightSpeedPerSkill = 0.2f;
+    internal const float FlightSpeedMax = 36f;
+    internal const float ReturnDelaySeconds = 0.7f;
+    internal const float HitCooldownSeconds = 0.75f;
+    internal const float CastRootSeconds = 0.5f;
+    internal const float ReturnRootSeconds = 0.5f;
+    internal const float SafetyTimeoutSeconds = 8f;
+    internal const float ReturnReach = 1.4f;
+    internal const float KnockbackForce = 1f;
+    internal const float SpinDegreesPerSecond = 720f;
+    internal const float ModelScale = 0.5f;
+    internal const float PivotOffset = 0.45f;
+
+    internal static void Cast(Character caster, MeleeSpellDef def)
     {
-        private Character caster;
-        private Player player;
-        private EquipmentHandle handle;
-        private GameObject model;
-        private Transform spinPivot;
-        private GameObject vfx;
-        private GameObject audioHost;
-        private ReturningThrowMovement movement;
-        private readonly Dictionary<Character, float> nextHitTime = new Dictionary<Character, float>();
-
-        private Vector3 direction;
-        private float speed, damage, hitRadius, vfxWidth;
-        private int hits;
-        private float returnCountdown;
-        private float age;
-        private bool returning, finished;
-
-        internal void Init(Character owner, Player ownerPlayer, EquipmentHandle rightHand, Item weapon,
-                           float baseDamage, Vector3 heading, float flightSpeed, ReturningThrowMovement walk,
-                           float radius, float tornadoWidth)
+        if (caster == null || !caster.Alive())
         {
-            caster = owner;
-            player = ownerPlayer;
-            handle = rightHand;
-            damage = baseDamage;
-            direction = heading;
-            speed = flightSpeed;
-            movement = walk;
-            hitRadius = radius;
-            vfxWidth = tornadoWidth;
-            // Seconds of outward flight before it turns back. Each connecting hit in Sweep resets
-            // this to 0.7.
-            returnCountdown = 0.7f;
-
-            try
-            {
-                var pivot = new GameObject("FATE.ReturningThrowSpin");
-                spinPivot = pivot.transform;
-                // The model hangs off this child so the spin never touches the root, whose
-                // rotation follows the flight direction.
-                spinPivot.SetParent(transform, false);
-                spinPivot.localPosition = Vector3.zero;
-                spinPivot.localRotation = Quaternion.identity;
-            }
-            catch (System.Exception e)
-            {
-                MeleeSpellPlugin.Log?.LogWarning("Returning Throw could not build its spin pivot: " + e.Message);
-            }
-
-            try
-            {
-                // Prefer the object in the hand now, and fall back to the item's prefab.
-                GameObject source = handle != null ? handle.CurrentEquipment : null;
-                if (source == null && weapon != null)
-                    source = weapon.GetItemPrefab();
-                if (source != null)
-                {
-                    model = Instantiate(source, transform);
-                    model.SetActive(true);
-                }
-            }
-            catch (System.Exception e)
-            {
-                MeleeSpellPlugin.Log?.LogWarning("Returning Throw could not build the flying weapon: " + e.Message);
-            }
-
-            if (model == null)
-            {
-                try
-                {
-                    MeleeSpellPlugin.Log?.LogWarning("Returning Throw found no weapon model; using a placeholder.");
-                    model = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-                }
-                catch (System.Exception e)
-                {
-                    MeleeSpellPlugin.Log?.LogWarning("Returning Throw could not build a placeholder: " + e.Message);
-                }
-            }
-
-            if (model != null)
-            {
-                Transform parent = spinPivot != null ? spinPivot : transform;
-                model.transform.SetParent(parent, false);
-                // Offset from the pivot, so the spin swings the weapon in a 0.45-unit circle
-                // instead of turning it in place.
-                model.transform.localPosition = Vector3.right * 0.45f;
-                model.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
-                model.transform.localScale = Vector3.one * 0.5f;
-
-                // Strip colliders so the Bounce raycast, cast from the root, cannot strike the
-                // copy itself.
-                foreach (var c in model.GetComponentsInChildren<Collider>(true))
-                    Destroy(c);
-            }
-
-            Transform tornadoParent = transform;
-            // Parented to the root, not the pivot, so the tornado does not take the 720°/s spin.
-            vfx = MeleeSpellVfx.SpawnFollow(tornadoParent, MeleeSpellVfx.TornadoNames,
-                                            "Returning Throw tornado", vfxWidth, 0.3f);
-            audioHost = MeleeSpellSfx.PlaySpinLoopOn(tornadoParent);
-
-            MeleeSpellPlugin.Log?.LogInfo(
-                $"Returning Throw projectile built: model={(model != null ? model.name : "none")}, " +
-                $"tornado={(vfx != null ? vfx.name : "none")}.");
+            return;
+        }
+        MeleeSpellPlugin.Log?.LogInfo($"Returning Throw cast requested by {caster.name}.");
+        Item weapon = MainHandWeapon(caster);
+        if (weapon == null)
+        {
+            MeleeSpellPlugin.Log?.LogInfo("Returning Throw refused: no weapon in the right hand.");
+            MeleeSpellDebug.Pop("Returning Throw needs a right-hand weapon");
+            return;
+        }
+        if (!HasEligibleWeapon(caster))
+        {
+            MeleeSpellPlugin.Log?.LogInfo($"Returning Throw refused: unsuitable right-hand weapon {weapon.itemName}.");
+            MeleeSpellDebug.Pop(RefusalText(caster));
+            return;
         }
 
-        private void Update()
+        Player player = caster as Player;
+        if (player == null)
         {
-            if (finished) return;
-            // Owner gone: end without the catch sound.
-            if (caster == null || player == null) { Finish(false); return; }
-
-            // Capped at 0.1 s, so after a one-second stall the throw moves and turns as if only
-            // 0.1 s passed.
-            float dt = Mathf.Min(Time.deltaTime, 0.1f);
-            age += dt;
-
-            // Re-applied every frame, so the hand stays empty for the whole flight.
-            ReturningThrow.KeepStowed(caster);
-            if (handle != null)
+            // Non-player casters hit the nearest enemy directly, without a flight.
+            float templarDamage = DamageOf(caster, weapon);
+            Character templarTarget = NearestEnemy(caster, caster.transform.position, SeekRadius);
+            if (templarTarget != null && MeleeSpellDamage.Hit(caster, templarTarget, templarDamage) > 0)
             {
-                try
-                {
-                    if (handle.CurrentEquipment != null && handle.CurrentEquipment.activeSelf)
-                        handle.SetEquipmentActive(false);
-                }
-                catch { }
+                // Mana is drained only when the direct hit actually dealt damage.
+                MeleeSpellRuntime.DrainMana(caster, MeleeSpellPlugin.ReturningThrowManaPerHit);
             }
-            if (spinPivot != null)
-            {
-                // Two full turns per second around world up.
-                spinPivot.Rotate(Vector3.up,
-                                 -720f * dt,
-                                 Space.World);
-            }
-
-            if (returning)
-            {
-                Vector3 toPlayer = player.transform.position
-                                 + Vector3.up * 1.1f
-                                 - transform.position;
-                // Skip steering when nearly on the aim point, where normalizing a tiny vector is
-                // unstable.
-                if (toPlayer.sqrMagnitude > 0.01f)
-                {
-                    // At 60 fps the blend is about 0.083 per frame, and the clamp keeps it at 1 or
-                    // below for long frames.
-                    direction = Vector3.Lerp(direction, toPlayer.normalized,
-                                             Mathf.Clamp01(dt * 5f)).normalized;
-                }
-                // Caught within 1.4 units of the aim point 1.1 above the player.
-                if (toPlayer.magnitude <= 1.4f)
-                {
-                    Finish();
-                    return;
-                }
-            }
-            else
-            {
-                var target = ReturningThrow.NearestEnemy(caster, transform.position,
-                                                         16f);
-                if (target != null)
-                {
-                    Vector3 toTarget = target.transform.position - transform.position;
-                    // The outward seek is kept flat, while the return path may climb or drop
-                    // toward the player.
-                    toTarget.y = 0f;
-                    if (toTarget.sqrMagnitude > 0.01f)
-                    {
-                        direction = Vector3.Lerp(direction, toTarget.normalized,
-                                                 Mathf.Clamp01(dt * 4f)).normalized;
-                    }
-                }
-                returnCountdown -= dt;
-                // The 8 s cap ends the outward leg even when hits keep resetting the countdown.
-                if (returnCountdown <= 0f || age >= 8f)
-                    BeginReturn();
-            }
-
-            // A bounce already placed the projectile this frame, so the normal step is skipped.
-            if (!Bounce(dt))
-                transform.position += direction * speed * dt;
-            if (direction.sqrMagnitude > 0.001f)
-                transform.rotation = Quaternion.LookRotation(direction);
-
-            Sweep();
+            return;
         }
 
-        private bool Bounce(float dt)
+        int weaponSkill = Stat(caster, WhirlingMaelstrom.WeaponSkill(caster));
+        int dexterity = Stat(caster, Attribute.Dexterity);
+        // 16 m/s plus 0.2 per skill point, capped at 36 from skill 100. For example, skill 50
+        // gives 26 m/s.
+        float speed = Mathf.Min(FlightSpeedMax, FlightSpeedBase + weaponSkill * FlightSpeedPerSkill);
+        float damage = DamageOf(caster, weapon);
+        float reach = WeaponReach(caster);
+        // With the default reach of 1.2, the hit radius is 1.32 and the pong radius is 0.72. The
+        // pong radius never exceeds HitRadius (1.7).
+        float hitRadius = Mathf.Clamp(reach * 1.1f, 1.3f, 3f);
+        float pongRadius = Mathf.Clamp(reach * 0.6f, 0.5f, HitRadius);
+        EquipmentHandle handle = MainHandHandle(player);
+        // The flight starts 0.2m above the hand handle, or 1.2m above the feet when no handle is
+        // found.
+        Vector3 origin = handle != null
+            ? handle.transform.position + Vector3.up * 0.2f
+            : caster.transform.position + Vector3.up * 1.2f;
+        Vector3 flat = DualBladeSlash.AimDirection(caster);
+        flat.y = 0f;
+        // When the aim has no horizontal part, the throw falls back to the body's facing.
+        if (flat.sqrMagnitude < 0.001f)
         {
-            try
+            flat = caster.transform.forward;
+            flat.y = 0f;
+        }
+        flat = flat.normalized;
+
+        // The projectile gets the handle before the handle is hidden. The weapon is stowed only
+        // after launch, so it reads the right-hand item while it is still held.
+        ReturningThrowMovement movement = ReturningThrowMovement.Begin(player, CastRootSeconds);
+        GameObject projectile = new GameObject("FATE.ReturningThrowProjectile")
+        {
+            transform = { position = origin, rotation = Quaternion.LookRotation(flat) }
+        };
+        projectile.AddComponent<ReturningThrowProjectile>().Init(
+            caster, player, handle, weapon, damage, flat, speed, movement, hitRadius, pongRadius);
+        if (handle != null)
+        {
+            handle.SetEquipmentActive(false);
+        }
+        MeleeSpellSfx.PlayThrow(caster);
+        StowWeapon(caster);
+        MeleeSpellDebug.Pop("Returning Throw");
+        MeleeSpellPlugin.Log?.LogInfo($"Returning Throw: {weapon.itemName} launched at {speed:0.0} m/s (Dex {dexterity}, weapon skill {weaponSkill}, reach {reach:0.00}, hit radius {hitRadius:0.00}, hit cooldown {HitCooldownSeconds:0.00}s).");
+    }
+
+    private static float DamageOf(Character caster, Item weapon)
+    {
+        float weaponDamage = 0f;
+        try { weaponDamage = (weapon.minimumDamage + weapon.maximumDamage) * 0.5f; }
+        catch { }
+        int weaponSkill = Stat(caster, WhirlingMaelstrom.WeaponSkill(caster));
+        int dexterity = Stat(caster, Attribute.Dexterity);
+        // A 10–20 weapon with skill 20 and Dex 30 gives 4 + 15 + 10 + 6 = 35. If the weapon's
+        // damage cannot be read, that part counts as 0.
+        return 4f + weaponDamage + weaponSkill * 0.5f + dexterity * 0.2f;
+    }
+
+    private static EquipmentHandle MainHandHandle(Player player)
+    {
+        try
+        {
+            if (player.rightWeaponHandle != null)
             {
-                // Look ahead one step plus 0.25. For example, speed 20 at dt 0.016 gives 0.57.
-                float stepDistance = speed * dt + 0.25f;
+                return player.rightWeaponHandle;
+            }
+            var socket = player.GetComponentInChildren<CharacterCustomizationDefaults>(true);
+            return socket != null ? socket.rightSocket : null;
+        }
+        catch
+        {
+            return null;
+        }
+    }
 
-                if (!Physics.Raycast(transform.position, direction, out RaycastHit hit, stepDistance,
-                                     ~0, QueryTriggerInteraction.Ignore))
-                {
-                    return false;
-                }
+    internal static Item MainHandWeapon(Character caster)
+    {
+        if (caster == null)
+        {
+            return null;
+        }
+        // A shield in the right hand does not count as the weapon.
+        try
+        {
+            Item handItem = caster.GetEquippedWeapon(WeaponHand.Right);
+            if (handItem != null && handItem.itemType != ItemType.Shield)
+            {
+                return handItem;
+            }
+        }
+        catch { }
+        // The fallback returns activeWeapon, which is null while a weapon is stowed.
+        try
+        {
+            return caster.activeWeapon;
+        }
+        catch
+        {
+            return null;
+        }
+    }
 
-                Character struck = null;
-                try { struck = hit.collider.GetComponentInParent<Character>(); } catch { }
-                // Characters are flown through. Sweep deals with them instead.
-                if (struck != null) return false;
+    internal static bool HasMainHandWeapon(Character caster)
+    {
+        return MainHandWeapon(caster) != null;
+    }
 
-                Vector3 normal = hit.normal;
-                // Flattened so reflections stay horizontal. Floors and ceilings give a
-                // near-vertical normal and are ignored.
-                normal.y = 0f;
-                if (normal.sqrMagnitude < 0.01f)
-                    return false;
-                normal.Normalize();
-
-                direction = Vector3.Reflect(direction, normal).normalized;
-                // Pushed 0.15 off the wall so the next raycast does not start inside it.
-                transform.position = hit.point + normal * 0.15f;
-
-                try
-                {
-                    SingletonBehaviour<AudioManager>.Instance.PlayAudioClipOnLocation(
-                        AudioData.AudioClipName.ImpactWallHeavyMetal, hit.point);
-                }
-                catch { }
-
-                MeleeSpellPlugin.Log?.LogInfo(
-                    $"Returning Throw bounced off {hit.collider.name}.");
+    internal static bool HasEligibleWeapon(Character caster)
+    {
+        Item weapon = MainHandWeapon(caster);
+        if (weapon == null)
+        {
+            return false;
+        }
+        try
+        {
+            ItemType type = weapon.itemType;
+            // Axes, hammers and grimoires always qualify. Daggers and polearms qualify only by
+            // name, and every other type is refused.
+            if (type == ItemType.Axe || type == ItemType.Hammer || type == ItemType.Grimoire)
+            {
                 return true;
             }
-            catch (System.Exception e)
+            string identity = WeaponIdentity(weapon);
+            if (type == ItemType.Dagger)
             {
-                MeleeSpellPlugin.Log?.LogWarning("Returning Throw bounce check failed: " + e.Message);
-                return false;
+                return identity.Contains("dagger");
+            }
+            if (type == ItemType.Polearm)
+            {
+                return identity.Contains("scythe") || identity.Contains("poleaxe") || identity.Contains("bardiche");
             }
         }
-
-        private void BeginReturn()
-        {
-            if (returning) return;
-            returning = true;
-        }
-
-        /// <summary>Damages every hostile inside the hit radius, at most once each per short window.</summary>
-        private void Sweep()
-        {
-            try
-            {
-                var overlaps = Physics.OverlapSphere(transform.position, hitRadius);
-                for (int i = 0; i < overlaps.Length; i++)
-                {
-                    Character other;
-                    try { other = overlaps[i].GetComponentInParent<Character>(); }
-                    catch { continue; }
-                    if (other == null || other == caster) continue;
-                    // Players are never struck, even when Hostile says they are.
-                    if (!other.Alive() || other.IsPlayer()) continue;
-                    if (!ReturningThrow.Hostile(other, caster)) continue;
-                    // Each target can be hit at most once per 0.75 s.
-                    if (nextHitTime.TryGetValue(other, out float gate) && Time.time < gate) continue;
-
-                    int dealt = MeleeSpellDamage.Hit(caster, other, damage);
-                    // A zero-damage hit counts nothing, costs no mana and sets no gate, so the
-                    // target is tried again next frame.
-                    if (dealt <= 0) continue;
-                    hits++;
-                    MeleeSpellRuntime.DrainMana(caster, MeleeSpellPlugin.ReturningThrowManaPerHit);
-                    nextHitTime[other] = Time.time + 0.75f;
-
-                    try
-                    {
-                        SingletonBehaviour<AudioManager>.Instance.PlayAudioClipOnLocation(
-                            AudioData.AudioClipName.ImpactBonkGoreLarge, other.transform.position);
-                    }
-                    catch { }
-                    ReturningThrow.Shove(caster, other);
-
-                    if (!returning)
-                    {
-                        // Every hit buys another 0.7 s outward, up to the 8 s cap.
-                        returnCountdown = 0.7f;
-                    }
-                }
-            }
-            catch (System.Exception e)
-            {
-                MeleeSpellPlugin.Log?.LogWarning("Returning Throw sweep failed: " + e.Message);
-            }
-        }
-
-        private void Finish(bool caught = true)
-        {
-            if (finished) return;
-            // Set before Destroy so OnDestroy does not restore the weapon a second time.
-            finished = true;
-            try
-            {
-                if (vfx != null) Destroy(vfx);
-                if (audioHost != null) Destroy(audioHost);
-            }
-            catch { }
-            try
-            {
-                if (handle != null) handle.SetEquipmentActive(true);
-            }
-            catch (System.Exception e)
-            {
-                MeleeSpellPlugin.Log?.LogWarning("Returning Throw could not restore the weapon: " + e.Message);
-            }
-            // Roots the caster for 0.5 s at the catch.
-            if (movement != null) movement.Returned(0.5f);
-            ReturningThrow.RestoreWeapon(caster);
-            if (caught) MeleeSpellSfx.PlayCatch(caster);
-            MeleeSpellPlugin.Log?.LogInfo(
-                $"Returning Throw landed after {hits} hit(s); weapon restored.");
-            Destroy(gameObject);
-        }
-
-        private void OnDestroy()
-        {
-            // Destroyed without Finish: put the weapon back and release any root.
-            if (!finished)
-            {
-                ReturningThrow.RestoreWeapon(caster);
-                if (handle != null)
-                {
-                    try { handle.SetEquipmentActive(true); } catch { }
-                }
-                if (movement != null) movement.Abort();
-            }
-        }
+        catch { }
+        return false;
     }
 
-    /// <summary>Keeps the caster free to walk while the weapon flies, rooting only during the short
-    /// cast wind-up and the catch.</summary>
-    internal sealed class ReturningThrowMovement : MonoBehaviour
+    internal static string RefusalText(Character caster)
     {
-        private Player player;
-        private Cleverous.Prodigy.ProdigyAgent agent;
-        /// <summary>
-        /// -1 means no movement denial is held.
-        /// </summary>
-        private int rootId = -1;
-        private float rootUntil;
-        private Phase phase;
-        private bool running;
-
-        /// <summary>
-        /// One component per player is reused. A new cast restarts from the cast root.
-        /// </summary>
-        internal static ReturningThrowMovement Begin(Player player, float seconds)
+        if (MainHandWeapon(caster) == null)
         {
-            if (player == null) return null;
-
-            var parts = player.GetComponent<ReturningThrowMovement>();
-            if (parts == null) parts = player.gameObject.AddComponent<ReturningThrowMovement>();
-            parts.player = player;
-            parts.agent = MeleeSpellMovement.AgentOf(player);
-            parts.phase = Phase.CastRoot;
-            parts.AddRoot(seconds);
-
-            // The running flag keeps a second Tick coroutine from starting.
-            if (!parts.running) parts.StartCoroutine(parts.Tick());
-            return parts;
+            return "Melee Spells: Returning Throw needs a weapon in the right hand";
         }
+        return "Melee Spells: Returning Throw needs a dagger, axe, hammer or scythe";
+    }
 
-        internal void Returned(float seconds)
+    private static string WeaponIdentity(Item weapon)
+    {
+        try
         {
-            if (player == null) return;
-            phase = Phase.ReturnRoot;
-            AddRoot(seconds);
-            if (!running) StartCoroutine(Tick());
+            // Base name, refId and display name are joined and lower-cased for substring checks.
+            // Null parts become empty.
+            return ((weapon.itemBaseName ?? string.Empty) + " "
+                + (weapon.refId ?? string.Empty) + " "
+                + (weapon.itemName ?? string.Empty)).ToLowerInvariant();
         }
-
-        internal void Abort()
+        catch
         {
-            phase = Phase.Done;
-            RemoveRoot();
-        }
-
-        private System.Collections.IEnumerator Tick()
-        {
-            running = true;
-            // Roots are timed in unscaled time, so they still run out while Time.timeScale is 0.
-            while (player != null && phase != Phase.Done)
-            {
-                switch (phase)
-                {
-                    case Phase.CastRoot:
-                        if (Time.unscaledTime >= rootUntil)
-                        {
-                            RemoveRoot();
-                            phase = Phase.Walk;
-                        }
-                        break;
-                    // Walk lasts until Returned or Abort changes the phase.
-                    case Phase.Walk:
-                        MeleeSpellMovement.Free(player);
-                        break;
-                    case Phase.ReturnRoot:
-                        if (Time.unscaledTime >= rootUntil)
-                        {
-                            RemoveRoot();
-                            phase = Phase.Done;
-                        }
-                        break;
-                }
-                yield return null;
-            }
-            running = false;
-            RemoveRoot();
-        }
-
-        /// <summary>
-        /// Deactivating the player stops the coroutine without ending it, so the next throw starts a
-        /// new one.
-        /// </summary>
-        private void OnDisable()
-        {
-            running = false;
-        }
-
-        private enum Phase { CastRoot, Walk, ReturnRoot, Done }
-
-        private void AddRoot(float seconds)
-        {
-            // Drop any earlier denial first, so at most one id is ever held.
-            RemoveRoot();
-            try
-            {
-                if (agent != null)
-                    rootId = agent.AddDenial(new RuntimeDenial(true, false, false, false, false));
-            }
-            catch
-            {
-                rootId = -1;
-            }
-            // A root lasts at least 0.05 s.
-            rootUntil = Time.unscaledTime + Mathf.Max(0.05f, seconds);
-        }
-
-        private void RemoveRoot()
-        {
-            try
-            {
-                if (agent != null && rootId >= 0) agent.RemoveDenialById(rootId);
-            }
-            catch { }
-            rootId = -1;
-        }
-
-        private void OnDestroy()
-        {
-            RemoveRoot();
+            return string.Empty;
         }
     }
+
+    internal static bool InFlight(Character caster)
+    {
+        try { return caster != null && StowedWeapons.ContainsKey(caster); }
+        catch { return false; }
+    }
+
+    internal static void StowWeapon(Character caster)
+    {
+        if (caster == null)
+        {
+            return;
+        }
+        try
+        {
+            // Only the first stow per caster is kept, so a weapon already stored is never
+            // overwritten while a throw is out.
+            if (StowedWeapons.ContainsKey(caster) || ActiveWeaponField == null)
+            {
+                return;
+            }
+            Item held = caster.activeWeapon;
+            if (held == null)
+            {
+                return;
+            }
+            StowedWeapons[caster] = held;
+            // activeWeapon is written through its auto-property backing field. If that field is
+            // not found, no weapon is stowed at all.
+            ActiveWeaponField.SetValue(caster, null);
+            MeleeSpellPlugin.Log?.LogInfo($"Returning Throw: {caster.name} fights unarmed while the weapon is out.");
+        }
+        catch (Exception e)
+        {
+            MeleeSpellPlugin.Log?.LogWarning($"Returning Throw could not stow the weapon: {e.Message}");
+        }
+    }
+
+    /// <summary>
+    /// If the game puts the same stowed weapon back into activeWeapon, it is cleared again. A
+    /// different weapon equipped meanwhile is left alone.
+    /// </summary>
+    internal static void KeepStowed(Character caster)
+    {
+        if (caster == null)
+        {
+            return;
+        }
+        try
+        {
+            Item weapon;
+            if (!StowedWeapons.TryGetValue(caster, out weapon) || weapon == null)
+            {
+                return;
+            }
+            if (caster.activeWeapon != null && caster.activeWeapon == weapon && ActiveWeaponField != null)
+            {
+                ActiveWeaponField.SetValue(caster, null);
+            }
+        }
+        catch
+        {
+        }
+    }
+
+    internal static void RestoreWeapon(Character caster)
+    {
+        if (caster == null)
+        {
+            return;
+        }
+        try
+        {
+            Item weapon;
+            if (!StowedWeapons.TryGetValue(caster, out weapon))
+            {
+                return;
+            }
+            // The entry is removed first. The weapon is put back only into an empty slot, so a
+            // weapon equipped during the flight is not replaced.
+            StowedWeapons.Remove(caster);
+            if (weapon != null && caster.activeWeapon == null && ActiveWeaponField != null)
+            {
+                ActiveWeaponField.SetValue(caster, weapon);
+                MeleeSpellPlugin.Log?.LogInfo($"Returning Throw: {caster.name} has their weapon back.");
+            }
+        }
+        catch (Exception e)
+        {
+            MeleeSpellPlugin.Log?.LogWarning($"Returning Throw could not restore the weapon: {e.Message}");
+        }
+    }
+
+    internal static float WeaponReach(Character caster)
+    {
+        try
+        {
+            Item weapon = MainHandWeapon(caster);
+            if (weapon != null)
+            {
+                if (weapon.attackRadius > 0.01f)
+                {
+                    // 30% of the weapon's attack radius, else its strike radius, else 1.2. For
+                    // example, an attack radius of 5 gives 1.5.
+                    return weapon.attackRadius * 0.3f;
+                }
+                if (weapon.strikeRadius > 0.01f)
+                {
+                    return weapon.strikeRadius * 0.3f;
+                }
+            }
+        }
+        catch { }
+        return 1.2f;
+    }
+
+    internal static int Stat(Character caster, Attribute attribute)
+    {
+        try
+        {
+            return caster != null && caster.attributes != null
+                ? caster.attributes.GetAttribute(attribute, true, true)
+                : 0;
+        }
+        catch
+        {
+            return 0;
+        }
+    }
+
+    internal static Character NearestEnemy(Character caster, Vector3 from, float radius)
+    {
+        Character best = null;
+        // The search starts at radius squared, so only characters strictly inside the radius win.
+        // Distance is measured to the character's position, not to the collider the sphere
+        // touched.
+        float bestSqr = radius * radius;
+        try
+        {
+            foreach (Collider c in Physics.OverlapSphere(from, radius))
+            {
+                Character other;
+                try { other = c.GetComponentInParent<Character>(); }
+                catch { continue; }
+                if (other == null || other == caster || !other.Alive() || other.IsPlayer())
+                {
+                    continue;
+                }
+                if (!Hostile(other, caster))
+                {
+                    continue;
+                }
+                float sqr = (other.transform.position - from).sqrMagnitude;
+                if (sqr < bestSqr)
+                {
+                    bestSqr = sqr;
+                    best = other;
+                }
+            }
+        }
+        catch
+        {
+        }
+        return best;
+    }
+
+    internal static bool Hostile(Character candidate, Character guard)
+    {
+        try
+        {
+            // Summons of a player are never treated as enemies.
+            if (candidate.HasMaster())
+            {
+                Character master = candidate.Master();
+                if (master != null && master.IsPlayer())
+                {
+                    return false;
+                }
+            }
+            Alignment guardAlignment = guard.GetAlignment();
+            Alignment alignment = candidate.GetAlignment();
+            // Deviant characters and those sharing the guard's alignment are never hostile. Any
+            // exception also counts as not hostile.
+            return alignment != Alignment.Deviant && alignment != guardAlignment;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    internal static void Shove(Character caster, Character target)
+    {
+        try
+        {
+            target.AddEffect(new EffectData
+            {
+                name = "MeleeSpellReturningThrowKnockback",
+                buffType = EffectType.KnockBack,
+                value = Mathf.RoundToInt(KnockbackForce),
+                chance = 100,
+                activationType = ActivationType.OnHit,
+                target = ItemTarget.Self
+            }, 0, caster, -1, true);
+        }
+        catch (Exception e)
+        {
+            MeleeSpellPlugin.Log?.LogWarning($"Returning Throw could not knock back {target.name}: {e.Message}");
+        }
+    }
+
+    // Weapons set aside by this spell, restored when the throw ends.
+    private static readonly Dictionary<Character, Item> StowedWeapons = new Dictionary<Character, Item>();
+    private static readonly FieldInfo ActiveWeaponField = typeof(Character).GetField(
+        "<activeWeapon>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
 }
