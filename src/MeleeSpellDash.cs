@@ -99,7 +99,7 @@ internal sealed class MeleeSpellDash : MonoBehaviour
         // Attack state is released only after movement ends, whether the player survived the slide
         // or not.
         ReleaseAttack(player);
-        MeleeSpellFreeWalk.Run(player, 0.75f);
+        MeleeSpellFreeWalk.Run(player, MeleeSpellMovement.FreeAfterSpellSeconds);
         // Cleared last; a stopped coroutine never reaches it, and Begin restarts regardless.
         running = false;
     }

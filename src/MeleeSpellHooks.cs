@@ -178,9 +178,9 @@ internal static class MeleeSpellHooks
         if (method == null) return false;
         Patches patches = Harmony.GetPatchInfo(method);
         if (patches == null) return false;
-        // Only prefixes are inspected, matched by the literal owner ID string.
+        // Only prefixes are inspected, matched by the owner ID.
         foreach (Patch patch in patches.Prefixes)
-            if (patch.owner == "garrerel.fate.meleespells") return true;
+            if (patch.owner == MeleeSpellPlugin.Guid) return true;
         return false;
     }
 

@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 
 namespace GarreRel.FateMeleeSpells
 {
-    [BepInPlugin(Guid, "FATE Melee Spells", "0.8.54")]
+    [BepInPlugin(Guid, "FATE Melee Spells", MeleeSpellDebug.Version)]
     public sealed class MeleeSpellPlugin : BaseUnityPlugin
     {
         public const string Guid = "garrerel.fate.meleespells";
@@ -89,7 +89,7 @@ namespace GarreRel.FateMeleeSpells
             // Unity's overloaded null check sees a destroyed driver as null.
             SceneManager.sceneLoaded += (_, _) => EnsureDriver();
 
-            Log.LogInfo("FATE Melee Spells 0.8.54 loaded. Waiting for the game database.");
+            Log.LogInfo("FATE Melee Spells " + MeleeSpellDebug.Version + " loaded. Waiting for the game database.");
         }
 
         private static void EnsureDriver()
@@ -132,7 +132,7 @@ namespace GarreRel.FateMeleeSpells
                 if (!bannerShown && Player.PlayerChar != null)
                 {
                     bannerShown = true;
-                    MeleeSpellDebug.Pop("Melee Spells 0.8.54 loaded");
+                    MeleeSpellDebug.Pop("Melee Spells " + MeleeSpellDebug.Version + " loaded");
                     MeleeSpellDebug.WriteMarker("player present, registered=" + SpellCatalog.Installed);
                 }
 

@@ -359,7 +359,7 @@ internal sealed class PiercingStepDrill : MonoBehaviour
             MeleeSpellMovement.Free(self.denialAgent);
             ReleaseAttack(player);
             self.ReleaseDenial();
-            MeleeSpellFreeWalk.Run(player, 0.75f);
+            MeleeSpellFreeWalk.Run(player, MeleeSpellMovement.FreeAfterSpellSeconds);
             self.running = false;
             MeleeSpellPlugin.Log?.LogInfo($"Piercing Step finished: {hits} hit(s), travelled {travelled:0.0}m, {damage} damage each, at {(player != null ? player.transform.position.ToString() : "no player")}");
             MeleeSpellDebug.Pop($"Piercing Step {hits} hit(s)");

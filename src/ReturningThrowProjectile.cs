@@ -43,7 +43,7 @@ namespace GarreRel.FateMeleeSpells
             vfxWidth = tornadoWidth;
             // Seconds of outward flight before it turns back. Each connecting hit in Sweep resets
             // this to 0.7.
-            returnCountdown = 0.7f;
+            returnCountdown = ReturningThrow.ReturnDelaySeconds;
 
             try
             {
@@ -96,9 +96,9 @@ namespace GarreRel.FateMeleeSpells
                 model.transform.SetParent(parent, false);
                 // Offset from the pivot, so the spin swings the weapon in a 0.45-unit circle
                 // instead of turning it in place.
-                model.transform.localPosition = Vector3.right * 0.45f;
+                model.transform.localPosition = Vector3.right * ReturningThrow.PivotOffset;
                 model.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
-                model.transform.localScale = Vector3.one * 0.5f;
+                model.transform.localScale = Vector3.one * ReturningThrow.ModelScale;
 
                 // Strip colliders so the Bounce raycast, cast from the root, cannot strike the
                 // copy itself.
@@ -143,7 +143,7 @@ namespace GarreRel.FateMeleeSpells
             {
                 // Two full turns per second around world up.
                 spinPivot.Rotate(Vector3.up,
-                                 -720f * dt,
+                                 -ReturningThrow.SpinDegreesPerSecond * dt,
                                  Space.World);
             }
 
@@ -162,7 +162,7 @@ namespace GarreRel.FateMeleeSpells
                                              Mathf.Clamp01(dt * 5f)).normalized;
                 }
                 // Caught within 1.4 units of the aim point 1.1 above the player.
-                if (toPlayer.magnitude <= 1.4f)
+                if (toPlayer.magnitude <= ReturningThrow.ReturnReach)
                 {
                     Finish();
                     return;
@@ -171,7 +171,7 @@ namespace GarreRel.FateMeleeSpells
             else
             {
                 var target = ReturningThrow.NearestEnemy(caster, transform.position,
-                                                         16f);
+                                                         ReturningThrow.SeekRadius);
                 if (target != null)
                 {
                     Vector3 toTarget = target.transform.position - transform.position;
@@ -186,7 +186,7 @@ namespace GarreRel.FateMeleeSpells
                 }
                 returnCountdown -= dt;
                 // The 8 s cap ends the outward leg even when hits keep resetting the countdown.
-                if (returnCountdown <= 0f || age >= 8f)
+                if (returnCountdown <= 0f || age >= ReturningThrow.SafetyTimeoutSeconds)
                     BeginReturn();
             }
 
@@ -277,7 +277,7 @@ namespace GarreRel.FateMeleeSpells
                     if (dealt <= 0) continue;
                     hits++;
                     MeleeSpellRuntime.DrainMana(caster, MeleeSpellPlugin.ReturningThrowManaPerHit);
-                    nextHitTime[other] = Time.time + 0.75f;
+                    nextHitTime[other] = Time.time + ReturningThrow.HitCooldownSeconds;
 
                     try
                     {
@@ -290,7 +290,7 @@ namespace GarreRel.FateMeleeSpells
                     if (!returning)
                     {
                         // Every hit buys another 0.7 s outward, up to the 8 s cap.
-                        returnCountdown = 0.7f;
+                        returnCountdown = ReturningThrow.ReturnDelaySeconds;
                     }
                 }
             }
@@ -320,7 +320,7 @@ namespace GarreRel.FateMeleeSpells
                 MeleeSpellPlugin.Log?.LogWarning("Returning Throw could not restore the weapon: " + e.Message);
             }
             // Roots the caster for 0.5 s at the catch.
-            if (movement != null) movement.Returned(0.5f);
+            if (movement != null) movement.Returned(ReturningThrow.ReturnRootSeconds);
             ReturningThrow.RestoreWeapon(caster);
             if (caught) MeleeSpellSfx.PlayCatch(caster);
             MeleeSpellPlugin.Log?.LogInfo(
