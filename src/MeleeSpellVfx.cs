@@ -282,7 +282,7 @@ namespace GarreRel.FateMeleeSpells
         {
             try
             {
-                Tableflip.FateDB database = SingletonBehaviour<Tableflip.FateDB>.Instance;
+                FateDB database = SingletonBehaviour<FateDB>.Instance;
                 if (database == null || database.particlePrefabs == null)
                 {
                     MeleeSpellPlugin.Log?.LogWarning("Particle dump: FateDB or its array is unavailable.");

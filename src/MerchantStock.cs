@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Tableflip;
 
 namespace GarreRel.FateMeleeSpells;
@@ -11,19 +12,19 @@ internal static class MerchantStock
 {
     internal static bool Stocked { get; private set; }
 
-    private static readonly System.Reflection.MethodInfo Refresh = typeof(MerchantData).GetMethod("RefreshRandomGenerators",
-        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+    private static readonly MethodInfo Refresh = typeof(MerchantData).GetMethod("RefreshRandomGenerators",
+        BindingFlags.NonPublic | BindingFlags.Instance);
 
-    private static readonly System.Reflection.FieldInfo ManifestField = typeof(MerchantData).GetField("itemDataManifest",
-        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+    private static readonly FieldInfo ManifestField = typeof(MerchantData).GetField("itemDataManifest",
+        BindingFlags.NonPublic | BindingFlags.Instance);
 
-    private static readonly System.Reflection.FieldInfo ScrollPoolField = typeof(MerchantData).GetField("scrollRandomizer",
-        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+    private static readonly FieldInfo ScrollPoolField = typeof(MerchantData).GetField("scrollRandomizer",
+        BindingFlags.NonPublic | BindingFlags.Instance);
 
-    private static readonly System.Reflection.FieldInfo MagicPoolField = typeof(MerchantData).GetField("magicMerchantItemGenerator",
-        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+    private static readonly FieldInfo MagicPoolField = typeof(MerchantData).GetField("magicMerchantItemGenerator",
+        BindingFlags.NonPublic | BindingFlags.Instance);
 
-    private static readonly System.Reflection.MethodInfo AddChoice = typeof(Randomizer).GetMethod("AddChoice");
+    private static readonly MethodInfo AddChoice = typeof(Randomizer).GetMethod("AddChoice");
 
     private static void AddToPools(MerchantData merchants, BepInEx.Logging.ManualLogSource log)
     {

@@ -355,12 +355,11 @@ internal sealed class PiercingStepDrill : MonoBehaviour
             // This cleanup runs when the loop ends normally or throws. It frees movement, clears
             // the attack state, releases the denial and starts the 0.75s free walk, and only then
             // lets the next cast see running as false.
-            PiercingStepDrill self = this;
-            MeleeSpellMovement.Free(self.denialAgent);
+            MeleeSpellMovement.Free(denialAgent);
             ReleaseAttack(player);
-            self.ReleaseDenial();
+            ReleaseDenial();
             MeleeSpellFreeWalk.Run(player, MeleeSpellMovement.FreeAfterSpellSeconds);
-            self.running = false;
+            running = false;
             MeleeSpellPlugin.Log?.LogInfo($"Piercing Step finished: {hits} hit(s), travelled {travelled:0.0}m, {damage} damage each, at {(player != null ? player.transform.position.ToString() : "no player")}");
             MeleeSpellDebug.Pop($"Piercing Step {hits} hit(s)");
         }

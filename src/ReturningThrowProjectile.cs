@@ -106,11 +106,10 @@ namespace GarreRel.FateMeleeSpells
                     Destroy(c);
             }
 
-            Transform tornadoParent = transform;
             // Parented to the root, not the pivot, so the tornado does not take the 720°/s spin.
-            vfx = MeleeSpellVfx.SpawnFollow(tornadoParent, MeleeSpellVfx.TornadoNames,
+            vfx = MeleeSpellVfx.SpawnFollow(transform, MeleeSpellVfx.TornadoNames,
                                             "Returning Throw tornado", vfxWidth, 0.3f);
-            audioHost = MeleeSpellSfx.PlaySpinLoopOn(tornadoParent);
+            audioHost = MeleeSpellSfx.PlaySpinLoopOn(transform);
 
             MeleeSpellPlugin.Log?.LogInfo(
                 $"Returning Throw projectile built: model={(model != null ? model.name : "none")}, " +
@@ -348,7 +347,7 @@ namespace GarreRel.FateMeleeSpells
     internal sealed class ReturningThrowMovement : MonoBehaviour
     {
         private Player player;
-        private Cleverous.Prodigy.ProdigyAgent agent;
+        private ProdigyAgent agent;
         /// <summary>
         /// -1 means no movement denial is held.
         /// </summary>
