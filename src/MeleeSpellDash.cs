@@ -19,9 +19,9 @@ internal sealed class MeleeSpellDash : MonoBehaviour
         if (player == null || distance <= 0f) return;
         try
         {
-            MeleeSpellDash d = player.GetComponent<MeleeSpellDash>();
-            if (d == null) d = player.gameObject.AddComponent<MeleeSpellDash>();
-            d.Begin(player, direction, distance, seconds);
+            MeleeSpellDash dash = player.GetComponent<MeleeSpellDash>();
+            if (dash == null) dash = player.gameObject.AddComponent<MeleeSpellDash>();
+            dash.Begin(player, direction, distance, seconds);
         }
         catch (Exception e)
         {

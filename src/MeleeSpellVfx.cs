@@ -29,13 +29,8 @@ namespace GarreRel.FateMeleeSpells
 
         private static float lastMissingLog;
 
-        /// <summary>
-        /// N only gathers its arguments into an array.
-        /// </summary>
-        private static readonly string[] SlashTrail = N("Drain");
-        private static readonly string[] SlashBurst = N("Drain", "EdgeBurst", "Spinspark");
-
-        private static string[] N(params string[] names) => names;
+        private static readonly string[] SlashTrail = { "Drain" };
+        private static readonly string[] SlashBurst = { "Drain", "EdgeBurst", "Spinspark" };
 
         internal static void Begin(Player player)
         {

@@ -108,13 +108,13 @@ internal static class PiercingStep
         Vector3 origin = caster.transform.position;
         // DashSecondsBase is reused here as a length. The capsule runs from 0.4m behind the body
         // to 2.2m ahead, with radius 1.6m.
-        Vector3 tip = origin - aim * DashSecondsBase;
+        Vector3 start = origin - aim * DashSecondsBase;
         Vector3 end = origin + aim * HitLength;
 
         Collider[] touched;
         try
         {
-            touched = Physics.OverlapCapsule(tip, end, HitRadius);
+            touched = Physics.OverlapCapsule(start, end, HitRadius);
         }
         catch
         {

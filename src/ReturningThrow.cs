@@ -50,9 +50,9 @@ internal static class ReturningThrow
         if (player == null)
         {
             // Non-player casters hit the nearest enemy directly, without a flight.
-            float templarDamage = DamageOf(caster, weapon);
-            Character templarTarget = NearestEnemy(caster, caster.transform.position, SeekRadius);
-            if (templarTarget != null && MeleeSpellDamage.Hit(caster, templarTarget, templarDamage) > 0)
+            float directDamage = DamageOf(caster, weapon);
+            Character directTarget = NearestEnemy(caster, caster.transform.position, SeekRadius);
+            if (directTarget != null && MeleeSpellDamage.Hit(caster, directTarget, directDamage) > 0)
             {
                 // Mana is drained only when the direct hit actually dealt damage.
                 MeleeSpellRuntime.DrainMana(caster, MeleeSpellPlugin.ReturningThrowManaPerHit);
@@ -67,10 +67,10 @@ internal static class ReturningThrow
         float speed = Mathf.Min(FlightSpeedMax, FlightSpeedBase + weaponSkill * FlightSpeedPerSkill);
         float damage = DamageOf(caster, weapon);
         float reach = WeaponReach(caster);
-        // With the default reach of 1.2, the hit radius is 1.32 and the pong radius is 0.72. The
-        // pong radius never exceeds HitRadius (1.7).
+        // With the default reach of 1.2, the hit radius is 1.32 and the tornado width is 0.72. The
+        // tornado width never exceeds HitRadius (1.7).
         float hitRadius = Mathf.Clamp(reach * 1.1f, 1.3f, 3f);
-        float pongRadius = Mathf.Clamp(reach * 0.6f, 0.5f, HitRadius);
+        float tornadoWidth = Mathf.Clamp(reach * 0.6f, 0.5f, HitRadius);
         EquipmentHandle handle = MainHandHandle(player);
         // The flight starts 0.2m above the hand handle, or 1.2m above the feet when no handle is
         // found.
@@ -95,7 +95,7 @@ internal static class ReturningThrow
             transform = { position = origin, rotation = Quaternion.LookRotation(flat) }
         };
         projectile.AddComponent<ReturningThrowProjectile>().Init(
-            caster, player, handle, weapon, damage, flat, speed, movement, hitRadius, pongRadius);
+            caster, player, handle, weapon, damage, flat, speed, movement, hitRadius, tornadoWidth);
         if (handle != null)
         {
             handle.SetEquipmentActive(false);

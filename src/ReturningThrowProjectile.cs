@@ -363,16 +363,16 @@ namespace GarreRel.FateMeleeSpells
         {
             if (player == null) return null;
 
-            var parts = player.GetComponent<ReturningThrowMovement>();
-            if (parts == null) parts = player.gameObject.AddComponent<ReturningThrowMovement>();
-            parts.player = player;
-            parts.agent = MeleeSpellMovement.AgentOf(player);
-            parts.phase = Phase.CastRoot;
-            parts.AddRoot(seconds);
+            var movement = player.GetComponent<ReturningThrowMovement>();
+            if (movement == null) movement = player.gameObject.AddComponent<ReturningThrowMovement>();
+            movement.player = player;
+            movement.agent = MeleeSpellMovement.AgentOf(player);
+            movement.phase = Phase.CastRoot;
+            movement.AddRoot(seconds);
 
             // The running flag keeps a second Tick coroutine from starting.
-            if (!parts.running) parts.StartCoroutine(parts.Tick());
-            return parts;
+            if (!movement.running) movement.StartCoroutine(movement.Tick());
+            return movement;
         }
 
         internal void Returned(float seconds)
