@@ -24,7 +24,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J2_Registers_six_spells_and_scrolls_once_the_database_exists_each_scroll_teaching_its_spell()
+        public void Registers_six_spells_and_scrolls_once_the_database_exists_each_scroll_teaching_its_spell()
         {
             Assert.False(World.InstalledBeforeDatabase);
             Assert.True(SpellCatalog.Installed);
@@ -48,7 +48,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J2_The_twelve_icons_are_stashed_and_named_by_the_spells_and_scrolls()
+        public void The_twelve_icons_are_stashed_and_named_by_the_spells_and_scrolls()
         {
             FateDB db = World.Scene.Database;
             HashSet<string> stash = new HashSet<string>(db.spriteStash.Select(s => s.name));
@@ -87,7 +87,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J3_The_scrolls_are_stocked_in_both_merchant_pools_once()
+        public void The_scrolls_are_stocked_in_both_merchant_pools_once()
         {
             Assert.False(World.StockedBeforeMerchants);
             Assert.True(MerchantStock.Stocked);
@@ -111,7 +111,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J4_A_spell_without_its_equipment_is_refused_and_the_walk_goes_on()
+        public void A_spell_without_its_equipment_is_refused_and_the_walk_goes_on()
         {
             NavMeshAgent agent = Player.GetComponent<NavMeshAgent>();
             World.Scene.Input.SetMoveDestination(new Vector3(10f, 0f, 0f));
@@ -136,7 +136,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         [InlineData("MeleeSpell_ReturningEdge", ItemType.None, "Returning Throw needs a weapon in the right hand")]
         [InlineData("MeleeSpell_ReturningEdge", ItemType.Sword, "Returning Throw needs a dagger, axe, hammer or scythe")]
         [InlineData("MeleeSpell_ReturningEdge", ItemType.Polearm, "Returning Throw needs a dagger, axe, hammer or scythe")]
-        public void J4_Each_equipment_rule_refuses_with_its_own_text(string spell, ItemType weapon, string text)
+        public void Each_equipment_rule_refuses_with_its_own_text(string spell, ItemType weapon, string text)
         {
             if (weapon != ItemType.None) World.Equip(WeaponHand.Right, weapon, weapon == ItemType.Polearm ? "Halberd" : null);
 
@@ -146,7 +146,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J4_Shadowstep_is_refused_with_no_ground_under_the_cursor()
+        public void Shadowstep_is_refused_with_no_ground_under_the_cursor()
         {
             Camera camera = World.Scene.Camera;
             try
@@ -165,7 +165,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J4_An_accepted_cast_starts_the_cooldown()
+        public void An_accepted_cast_starts_the_cooldown()
         {
             World.Equip(WeaponHand.Right, ItemType.Sword);
             World.Equip(WeaponHand.Left, ItemType.Dagger);
@@ -179,7 +179,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J5_A_completed_cast_is_charged_once_and_the_games_own_completion_is_skipped()
+        public void A_completed_cast_is_charged_once_and_the_games_own_completion_is_skipped()
         {
             World.Equip(WeaponHand.Right, ItemType.Sword);
             World.Equip(WeaponHand.Left, ItemType.Dagger);
@@ -193,7 +193,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J5_A_cooldown_longer_than_the_cast_time_starts_after_the_spell_has_run()
+        public void A_cooldown_longer_than_the_cast_time_starts_after_the_spell_has_run()
         {
             World.Equip(WeaponHand.Right, ItemType.Sword);
             World.Equip(WeaponHand.Left, ItemType.Dagger);
@@ -213,7 +213,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J5_Equipment_lost_before_completion_ends_the_spell_with_no_effect_and_no_cost()
+        public void Equipment_lost_before_completion_ends_the_spell_with_no_effect_and_no_cost()
         {
             World.Equip(WeaponHand.Right, ItemType.Sword);
             World.Equip(WeaponHand.Left, ItemType.Dagger);
@@ -227,7 +227,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J5_A_MeleeSpell_name_with_no_entry_does_nothing_and_costs_nothing()
+        public void A_MeleeSpell_name_with_no_entry_does_nothing_and_costs_nothing()
         {
             SpellData stray = ScriptableObject.CreateInstance<SpellData>();
             stray.spellName = "MeleeSpell_Unknown";
@@ -244,7 +244,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J5_The_games_own_spell_passes_untouched()
+        public void The_games_own_spell_passes_untouched()
         {
             string output = World.CastAndRun("Firebolt", 1f);
 

@@ -22,7 +22,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J13_The_bundled_clips_load_and_CustomSound_off_silences_them_without_a_restart()
+        public void The_bundled_clips_load_and_CustomSound_off_silences_them_without_a_restart()
         {
             Assert.Equal(8, Count(World.BootOutput, "Melee sound loaded:"));
             Assert.Contains("from " + Path.Combine(Path.GetDirectoryName(typeof(MeleeSpellSfx).Assembly.Location), "assets", "poof.mp3"), World.BootOutput);
@@ -37,7 +37,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J13_The_poof_falls_back_to_the_wav_only_when_the_mp3_gives_no_clip()
+        public void The_poof_falls_back_to_the_wav_only_when_the_mp3_gives_no_clip()
         {
             string directory = Path.Combine(Path.GetTempPath(), "fate-sfx-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(directory);
@@ -76,7 +76,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J14_Prefabs_are_found_by_exact_name_by_substring_or_among_loaded_PS_assets()
+        public void Prefabs_are_found_by_exact_name_by_substring_or_among_loaded_PS_assets()
         {
             Assert.Contains("Particle prefabs (4): Drain, EvilMagicSmoke, Fx_LightSpark_Big, Firebolt, ", World.BootOutput);
 
@@ -96,7 +96,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J14_Particles_off_stops_the_effects_without_a_restart()
+        public void Particles_off_stops_the_effects_without_a_restart()
         {
             World.Config("Effects", "Particles", "false");
             World.Run(0.1f);

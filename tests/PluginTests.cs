@@ -29,7 +29,7 @@ namespace GarreRel.FateMeleeSpells.Tests
             && Hooked(Method(typeof(CharacterVitals), "ApplyDamage")) && Hooked(Method(typeof(Character), "SpawnImpactVfxForSpell"));
 
         [Fact]
-        public void J1_Load_binds_the_config_hooks_the_game_marks_the_version_and_makes_the_driver()
+        public void Load_binds_the_config_hooks_the_game_marks_the_version_and_makes_the_driver()
         {
             Assert.Contains("FATE Melee Spells 0.8.54 loaded", World.BootOutput);
             string cfg = File.ReadAllText(World.ConfigFile);
@@ -45,7 +45,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J15_Hooks_removed_by_another_owner_are_reinstalled_by_the_five_second_check()
+        public void Hooks_removed_by_another_owner_are_reinstalled_by_the_five_second_check()
         {
             new Harmony("another.mod").UnpatchAll();
             Assert.False(Hooked(Method(typeof(Character), "CompleteSpell")));
@@ -58,7 +58,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J1_J15_Destroying_the_driver_unpatches_and_a_scene_load_rebuilds_it()
+        public void Destroying_the_driver_unpatches_and_a_scene_load_rebuilds_it()
         {
             GameObject driver = Find("FATE.MeleeSpellsDriver");
             Object.Destroy(driver);
@@ -74,7 +74,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J16_Off_switch_registers_nothing_and_leaves_a_cast_as_the_game_plays_it()
+        public void Off_switch_registers_nothing_and_leaves_a_cast_as_the_game_plays_it()
         {
             Assert.Equal(0, World.SpellsRegisteredWhileDisabled);
             World.Config("General", "Enabled", "false");

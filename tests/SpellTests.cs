@@ -19,7 +19,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         private bool Rooted() => Player.GetComponent<ProdigyAgent>().DenialList.Any(d => d.DenyMove);
 
         [Fact]
-        public void J6_Dual_Blade_Slash_cuts_along_the_aim_dashes_and_speeds_the_caster_up()
+        public void Dual_Blade_Slash_cuts_along_the_aim_dashes_and_speeds_the_caster_up()
         {
             World.Equip(WeaponHand.Right, ItemType.Sword);
             World.Equip(WeaponHand.Left, ItemType.Dagger);
@@ -39,7 +39,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J7_Parry_blocks_a_strike_and_throws_the_hostiles_around_back()
+        public void Parry_blocks_a_strike_and_throws_the_hostiles_around_back()
         {
             World.Equip(WeaponHand.Right, ItemType.Sword);
             World.Equip(WeaponHand.Left, ItemType.Shield);
@@ -103,7 +103,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J8_Piercing_Step_drills_along_the_aim_and_only_its_last_strike_knocks_back()
+        public void Piercing_Step_drills_along_the_aim_and_only_its_last_strike_knocks_back()
         {
             World.Equip(WeaponHand.Right, ItemType.Spear);
             Character first = World.Enemy("First", 0f, 2f);
@@ -136,7 +136,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J9_Shadowstep_teleports_under_the_cursor_in_tinted_clouds_and_its_effects_run_out()
+        public void Shadowstep_teleports_under_the_cursor_in_tinted_clouds_and_its_effects_run_out()
         {
             World.Scene.PointMouseAt(8f, 8f);
 
@@ -172,7 +172,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J10_Spinning_Maelstrom_cuts_all_around_while_the_cast_is_held_and_stops_when_let_go()
+        public void Spinning_Maelstrom_cuts_all_around_while_the_cast_is_held_and_stops_when_let_go()
         {
             World.Equip(WeaponHand.Right, ItemType.Sword);
             Character east = World.Enemy("East", 2f, 0f, 1000);
@@ -217,7 +217,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J11_Returning_Throw_flies_hits_drains_mana_per_hit_and_comes_back_to_hand()
+        public void Returning_Throw_flies_hits_drains_mana_per_hit_and_comes_back_to_hand()
         {
             Item axe = World.Equip(WeaponHand.Right, ItemType.Axe);
             Character target = World.Enemy("Target", 0f, 6f, 1000);
@@ -302,7 +302,7 @@ namespace GarreRel.FateMeleeSpells.Tests
         }
 
         [Fact]
-        public void J12_With_a_controller_the_spells_aim_along_the_stick()
+        public void With_a_controller_the_spells_aim_along_the_stick()
         {
             World.Scene.Input.LocalInputBehavior = InputBroker.InputBehavior.KeyboardController;
             World.Scene.Input.Move = new Vector3(1f, 0f, 0f);
