@@ -7,8 +7,8 @@ using UnityEngine;
 
 namespace GarreRel.FateMeleeSpells
 {
-    // Do not translate the empty metadata shell supplied by
-    // the game database. Cast and run the packaged implementation.
+    // The game database holds only an empty metadata shell for each spell;
+    // the casts run the packaged implementation.
     internal static class MeleeSpellRuntime
     {
         private static float lastEntryLog;
@@ -63,7 +63,7 @@ namespace GarreRel.FateMeleeSpells
                 && spell.spellName.StartsWith("MeleeSpell_", StringComparison.Ordinal);
         }
 
-        // Runs before the game's CastSpell. Returning false stops the original
+        // Runs before the game's TryCastCurrentSpell. Returning false stops the original
         // from queuing, so our behaviour cannot be fought by the base spell's.
         internal static bool BeforeCast(Character __instance, ref bool __result)
         {
